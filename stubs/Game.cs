@@ -274,6 +274,7 @@ public class UIRoot : MonoBehaviour
         optionWindow = Add(canvas, "Option Window", typeof(UIOptionWindow)).GetComponent<UIOptionWindow>();
         optionWindow.gameObject.SetActive(false);
         var slider = Add(optionWindow.transform, "audio-volume", typeof(Slider), typeof(Localizer)).GetComponent<Slider>();
+        optionWindow.audioVolumeComp = slider;
         Add(slider.transform, "col", typeof(Image));
         Add(Add(slider.transform, "Background", typeof(Image)).transform, "ticks", typeof(Image));
         slider.fillRect = (RectTransform)Add(Add(slider.transform, "fill area", typeof(Image)).transform, "fill", typeof(Image)).transform;
