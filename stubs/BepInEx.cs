@@ -14,9 +14,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name;
-        public Version Version;
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = new Version(version); }
+        public string GUID;
+        public BepInPlugin(string guid, string name, string version) => GUID = guid;
     }
 
     /// <summary>The host sets the config folder before it loads a plug-in.</summary>
@@ -29,7 +28,7 @@ namespace BepInEx
     {
         /// <summary>The plug-in's config is ConfigPath/&lt;GUID&gt;.cfg.</summary>
         protected BaseUnityPlugin() =>
-            Config = new Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, GetType().GetCustomAttribute<BepInPlugin>().GUID + ".cfg"), false);
+            Config = new Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, GetType().GetCustomAttribute<BepInPlugin>().GUID + ".cfg"));
 
         public Configuration.ConfigFile Config { get; }
     }
@@ -47,7 +46,7 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> read = new Dictionary<(string, string), string>();
         readonly Dictionary<(string, string), ConfigEntryBase> entries = new Dictionary<(string, string), ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             path = configPath;
             string section = "";
@@ -58,7 +57,6 @@ namespace BepInEx.Configuration
                     if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
                     else if (eq > 0 && !line.StartsWith("#")) read[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
                 }
-            if (saveOnInit) Save();
         }
 
         public bool SaveOnConfigSet { get; set; } = true;
