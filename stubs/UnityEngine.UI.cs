@@ -45,7 +45,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced }
+        public enum Type { Simple }
         public Sprite sprite;
         public Type type;
     }

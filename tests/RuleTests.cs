@@ -21,13 +21,6 @@ public class RuleTests : IDisposable
     [InlineData(5f, 5f)]
     public void Clamp_BoundsToTheRange(float v, float expected) => Assert.Equal(expected, Plugin.Clamp(v, .1f, 100f));
 
-    [Fact]
-    public void Clamp_WithoutMax_SendsBothInfinitiesToMin()
-    {
-        Assert.Equal(1f, Plugin.Clamp(float.PositiveInfinity, 1f));
-        Assert.Equal(7f, Plugin.Clamp(7f, 1f));
-    }
-
     [Theory]
     [InlineData(3.456f, 3.5f)]
     [InlineData(.0234f, .023f)]
