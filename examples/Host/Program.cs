@@ -37,7 +37,8 @@ public static class Host
 
     /// <summary>
     /// A save with two chained realized hives, an unrealized one and a planet with two ground
-    /// bases, at Normal settings; the game computes unit supply, then begins.
+    /// bases, at Normal settings; the game begins, which loads the galaxy's factors, then computes
+    /// unit supply.
     /// </summary>
     public static void Load(int seed, bool combat)
     {
@@ -57,11 +58,11 @@ public static class Host
             aggressiveness = 1, growthSpeedFactor = 1, powerThreatFactor = 1, battleThreatFactor = 1, battleExpFactor = 1, initialGrowth = 1
         };
         GameMain.data.history.minimalDifficulty = GameMain.data.history.minimalPropertyMultiplier = 1;
+        GameMain.Begin();
         foreach (var hive in hives) hive.CalcFormsSupply();
         planet.enemySystem.CalcFormsSupply();
         GameMain.isPaused = false;
         UIRoot.instance.uiGame.active = true;
-        GameMain.Begin();
     }
 
     static EnemyDFHiveSystem Hive(bool realized, int threat, int maxThreat, float assault) => new EnemyDFHiveSystem
@@ -76,6 +77,8 @@ public static class Host
     public static Transform Window => UIRoot.instance.uiGame.transform.Find("Dark Fog Settings");
     public static bool Open => Window != null && Window.gameObject.activeSelf;
     static Transform Content => Window.Find("content");
+    /// <summary>True while the panel is open and shows its rows; a save without combat mode hides them.</summary>
+    static bool RowsShown => Open && Content.gameObject.activeSelf;
     public static Slider[] Sliders => Content.GetComponentsInChildren<Slider>(true);
     public static UIButton[] Presets => Content.GetComponentsInChildren<UIButton>(true);
     static string Label(UIButton button) => button.gameObject.GetComponentInChildren<Text>().text;
@@ -96,7 +99,7 @@ public static class Host
                 break;
             case "drag" when words.Length == 3 && int.TryParse(words[1], out int row) && row >= 0 && row < Plugin.RowCount &&
                 float.TryParse(words[2], NumberStyles.Float, Invariant, out float t):
-                if (!Open) return "The panel is closed.\n";
+                if (!RowsShown) return "No rows on an open panel.\n";
                 Input.mouse[0] = true;
                 Sliders[row].value = t;
                 break;
@@ -104,7 +107,7 @@ public static class Host
                 Input.mouse[0] = false;
                 break;
             case "preset" when words.Length == 2:
-                var preset = Open ? Presets.FirstOrDefault(b => Label(b).Equals(words[1], StringComparison.OrdinalIgnoreCase)) : null;
+                var preset = RowsShown ? Presets.FirstOrDefault(b => Label(b).Equals(words[1], StringComparison.OrdinalIgnoreCase)) : null;
                 if (preset == null) return $"No preset {words[1]} on an open panel.\n";
                 preset.GetComponent<Button>().onClick.Invoke();
                 break;
