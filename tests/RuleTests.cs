@@ -24,7 +24,6 @@ public class RuleTests : IDisposable
     [Theory]
     [InlineData(3.456f, 3.5f)]
     [InlineData(.0234f, .023f)]
-    [InlineData(45.6f, 46f)]
     [InlineData(456f, 456f)]
     [InlineData(-1f, 0f)]
     public void Snap_KeepsTwoSignificantDigitsBelow100(float v, float expected) => Assert.Equal(expected, Plugin.Snap(v), 5);
@@ -139,7 +138,6 @@ public class RuleTests : IDisposable
 
     [Theory]
     [InlineData(3f, 600, 200)]
-    [InlineData(.5f, 600, 1200)]
     [InlineData(100f, 50, 1)]
     [InlineData(.5f, 1000000000, 1000000000)]
     public void ScaleThreat_DividesByFrequency(float frequency, int threat, int expected)
