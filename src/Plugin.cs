@@ -289,7 +289,7 @@ namespace DarkFogTuner
             config.Bind($"Galaxy {galaxy}", name, 1f, null);
 
         /// <summary>
-        /// With no galaxy, every factor returns to 1 (NormalPreset read as a number). Otherwise
+        /// With no galaxy, every factor returns to 1. Otherwise
         /// each stored factor is read and clamped to its row's range. Automatic saving is held off
         /// during the reads and restored even if one throws.
         /// </summary>
@@ -298,7 +298,7 @@ namespace DarkFogTuner
             dirty = false;
             if (galaxy == NoGalaxy || config == null)
             {
-                float none = NormalPreset;
+                float none = 1f;
                 EnemyHealthFactor = none; EnemyDamageFactor = none; ProductionFactor = none;
                 UnitCapacity = none; PerPlanetFactor = none; LandingFactor = none; SpreadFactor = none;
                 FleetGrowthFactor = none; FleetSizeFactor = none; AttackFrequency = none;
@@ -579,13 +579,13 @@ namespace DarkFogTuner
 
         /// <summary>
         /// Rounds to two significant digits below 100 and to whole numbers above: 3.456 → 3.5,
-        /// 0.0234 → 0.023, 45.6 → 46, 456 → 456. Decimals are capped by the constant NewLevel,
-        /// which is 15. Non-positive values become 0.
+        /// 0.0234 → 0.023, 45.6 → 46, 456 → 456. Decimals are capped at 15, Math.Round's limit.
+        /// Non-positive values become 0.
         /// </summary>
         public static float Snap(float v)
         {
             if (v <= 0f) return 0f;
-            int digits = Math.Max(0, Math.Min(NewLevel, 1 - (int)Math.Floor(Math.Log10(v))));
+            int digits = Math.Max(0, Math.Min(15, 1 - (int)Math.Floor(Math.Log10(v))));
             return (float)Math.Round(v, digits);
         }
 
@@ -656,7 +656,7 @@ namespace DarkFogTuner
         /// 360 per unit of capacity, capped at 1440: capacity 2 gives 720, and capacity 4 or more
         /// gives 1440.
         /// </summary>
-        public static float FleetCap() => Math.Min(480f * 3f, 360f * UnitCapacity);
+        public static float FleetCap() => Math.Min(1440f, 360f * UnitCapacity);
         /// <summary>
         /// Bounds an assault count to the range 2.5 to FleetCap().
         /// </summary>
