@@ -550,7 +550,7 @@ namespace DarkFogTuner
         /// Stores the value as given and marks the draft dirty. Touching the threat row also sets
         /// threatDirty, so Apply rewrites hive threat.
         /// </summary>
-        static void ClampTo(int row, float value) { draft[row] = value; dirty = true; threatDirty |= row == Threat; }
+        static void SetDraft(int row, float value) { draft[row] = value; dirty = true; threatDirty |= row == Threat; }
 
         /// <summary>
         /// Default used for the tick and the value colour: the Normal preset's value, or the row's
@@ -779,20 +779,20 @@ namespace DarkFogTuner
             mark.pivot = new Vector2(.5f, .5f);
             mark.anchoredPosition = Vector2.zero;
 
-            var area = s.handleRect;
+            var handle = s.handleRect;
             // The handle's children are removed; the handle's own Image becomes the flat thumb.
-            foreach (Transform child in area) Destroy(child.gameObject);
-            var toRight = (RectTransform)area.parent;
-            toRight.anchorMin = Vector2.zero;
-            toRight.anchorMax = Vector2.one;
-            toRight.anchoredPosition = Vector2.zero;
+            foreach (Transform child in handle) Destroy(child.gameObject);
+            var handleArea = (RectTransform)handle.parent;
+            handleArea.anchorMin = Vector2.zero;
+            handleArea.anchorMax = Vector2.one;
+            handleArea.anchoredPosition = Vector2.zero;
             // The handle area spans the slider minus 12 units, which is the thumb's width.
-            toRight.sizeDelta = new Vector2(-12, 0);
-            area.anchoredPosition = Vector2.zero;
-            area.sizeDelta = new Vector2(12, -8);
-            var graphic = area.GetComponent<Image>();
-            if (graphic == null) graphic = area.gameObject.AddComponent<Image>();
-            Flat(area, Ink);
+            handleArea.sizeDelta = new Vector2(-12, 0);
+            handle.anchoredPosition = Vector2.zero;
+            handle.sizeDelta = new Vector2(12, -8);
+            var graphic = handle.GetComponent<Image>();
+            if (graphic == null) graphic = handle.gameObject.AddComponent<Image>();
+            Flat(handle, Ink);
             graphic.sprite = thumbSprite;
             s.targetGraphic = graphic;
             s.transition = Selectable.Transition.ColorTint;
@@ -1000,7 +1000,7 @@ namespace DarkFogTuner
             var template = UIRoot.instance?.uiGame?.generatorWindow?.transform;
             // Without the game's generator window nothing is built, and win stays null.
             if (template == null) return;
-            var boltTip = template.Find("ray-receiver/switch-button-1").gameObject;
+            var buttonTpl = template.Find("ray-receiver/switch-button-1").gameObject;
             var labelTpl = template.Find("power-network-desc/desc-group/label-1").GetComponent<Text>();
             var valueTpl = template.Find("power-network-desc/desc-group/value-1").GetComponent<Text>();
             var thumb = template.Find("boost-switch/thumb-rail/switch-thumb").GetComponent<Image>().sprite;
@@ -1047,13 +1047,13 @@ namespace DarkFogTuner
             crt.SetParent(rt, false);
             Place(crt, Vector2.zero, new Vector2(582, 760));
             // Preset buttons sit 136 units apart. A click copies the preset's non-NaN values into
-            // draft through ClampTo and redraws, leaving other rows as they were. Update then
+            // draft through SetDraft and redraws, leaving other rows as they were. Update then
             // applies the change on release, like a drag.
             for (int i = 0; i < Presets.Length; i++)
             {
                 var values = Presets[i].Value;
-                presetButtons[i] = NewButton(boltTip, crt, new Vector2(20 + i * 136, -50), new Vector2(134, 28), Presets[i].Key,
-                    () => { for (int k = 0; k < draft.Length; k++) if (!float.IsNaN(values[k])) ClampTo(k, values[k]); ShowDraft(); });
+                presetButtons[i] = NewButton(buttonTpl, crt, new Vector2(20 + i * 136, -50), new Vector2(134, 28), Presets[i].Key,
+                    () => { for (int k = 0; k < draft.Length; k++) if (!float.IsNaN(values[k])) SetDraft(k, values[k]); ShowDraft(); });
             }
 
             // The well covers every row and group gap: 18 × 24 + 5 × 9 + 12 = 489 units high.
@@ -1079,7 +1079,7 @@ namespace DarkFogTuner
                 sliders[i].onValueChanged.AddListener(t =>
                 {
                     if (syncing) return;
-                    ClampTo(row, FromSlider(c.Min, c.Max, c.Log, c.ZeroAtLeft, c.Whole, t));
+                    SetDraft(row, FromSlider(c.Min, c.Max, c.Log, c.ZeroAtLeft, c.Whole, t));
                     ShowRow(row);
                     ShowPresets();
                     ShowHints();
@@ -1163,8 +1163,8 @@ namespace DarkFogTuner
             bool combat = GameMain.data.gameDesc.isCombatMode;
             content.SetActive(combat);
             noCombatText.gameObject.SetActive(!combat);
-            var crt = (RectTransform)win.transform;
-            crt.sizeDelta = new Vector2(crt.sizeDelta.x, combat ? combatPanelHeight : 96);
+            var rt = (RectTransform)win.transform;
+            rt.sizeDelta = new Vector2(rt.sizeDelta.x, combat ? combatPanelHeight : 96);
             if (!combat) return;
             syncing = true;
             for (int i = 0; i < Rows.Length; i++)

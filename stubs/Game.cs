@@ -259,11 +259,11 @@ public class UIRoot : MonoBehaviour
         Add(btnBox, "menu-wnd-btn", typeof(Image), typeof(Button));
         Add(btnBox, "close-wnd-btn", typeof(Image), typeof(Button));
         Add(panel, "title-text", typeof(Text), typeof(Localizer));
-        var bolt = Add(Add(window, "ray-receiver").transform, "switch-button-1", typeof(Image), typeof(Button), typeof(UIButton));
-        var boltText = Add(bolt.transform, "text", typeof(Text), typeof(Localizer)).GetComponent<Text>();
-        bolt.GetComponent<UIButton>().transitions = new[]
+        var button = Add(Add(window, "ray-receiver").transform, "switch-button-1", typeof(Image), typeof(Button), typeof(UIButton));
+        var buttonText = Add(button.transform, "text", typeof(Text), typeof(Localizer)).GetComponent<Text>();
+        button.GetComponent<UIButton>().transitions = new[]
         {
-            new UIButton.Transition { target = bolt.GetComponent<Image>() }, new UIButton.Transition { target = boltText }
+            new UIButton.Transition { target = button.GetComponent<Image>() }, new UIButton.Transition { target = buttonText }
         };
         var desc = Add(Add(window, "power-network-desc").transform, "desc-group").transform;
         Add(desc, "label-1", typeof(Text), typeof(Localizer));
