@@ -156,10 +156,7 @@ namespace DarkFogTuner
                 try { return (Func<GameHistoryData, float>)Delegate.CreateDelegate(typeof(Func<GameHistoryData, float>), getter); }
                 catch { }
             }
-            return h =>
-            {
-                return Traverse.Create(h).Property<float>("currentPropertyMultiplier").Value;
-            };
+            return h => Traverse.Create(h).Property<float>("currentPropertyMultiplier").Value;
         }
         static readonly Func<GameHistoryData, float> metadataGetter = BuildMetadataGetter();
         /// <summary>
@@ -361,7 +358,7 @@ namespace DarkFogTuner
                     {
                         if (!hive.realized)
                             continue;
-                        VisitThreat(ref hive.evolve, ref set, ref max);
+                        VisitThreat(ref hive.evolve, set, ref max);
                     }
             var factories = data.factories;
             if (factories != null)
@@ -374,7 +371,7 @@ namespace DarkFogTuner
                     for (int i = 1; i < bases.cursor; i++)
                     {
                         DFGBaseComponent b = bases.buffer[i];
-                        if (b != null && b.id == i) VisitThreat(ref b.evolve, ref set, ref max);
+                        if (b != null && b.id == i) VisitThreat(ref b.evolve, set, ref max);
                     }
                 }
             return max;
@@ -707,7 +704,7 @@ namespace DarkFogTuner
         /// Per-row UI objects filled by Build and indexed like Rows. deviations holds each slider's
         /// repurposed fill image.
         /// </summary>
-        static readonly UnityEngine.UI.Slider[] sliders = new UnityEngine.UI.Slider[Rows.Length];
+        static readonly Slider[] sliders = new Slider[Rows.Length];
         static readonly Text[] valueTexts = new Text[Rows.Length];
         static readonly Image[] deviations = new Image[Rows.Length];
         static readonly UIButton[] presetButtons = new UIButton[Presets.Length];
@@ -1192,7 +1189,7 @@ namespace DarkFogTuner
         /// Skips entries whose max threat is 0 or less, or 1e9 or more. When set has a value the
         /// threat is written first, so the returned maximum reflects the new level.
         /// </summary>
-        static void VisitThreat(ref EvolveData evolve, ref float? set, ref float max)
+        static void VisitThreat(ref EvolveData evolve, float? set, ref float max)
         {
             if (evolve.maxThreat <= 0 || evolve.maxThreat >= 1000000000) return;
             if (set.HasValue) evolve.threat = ThreatAt(evolve.maxThreat, set.Value);

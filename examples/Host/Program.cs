@@ -186,7 +186,6 @@ public static class Host
         // Fresh sample objects, so the save's own hives are left as they are.
         var sample = new EnemyDFHiveSystem();
         sample.InitAssault();
-        float grown = 10;
         var grow = new EnemyDFHiveSystem { lancerAssaultCountBase = 10 };
         grow.GrowAssault();
         sample.RelayLandingStep();
@@ -195,7 +194,7 @@ public static class Host
         ground.enemySystem.bases.buffer = new[] { null, Base(1, 0, 3000) };
         ground.enemySystem.bases.cursor = 2;
         ground.enemySystem.CalcFormsSupply();
-        Line($"Patched: max threat at level 1 {EvolveData.MaxThreatAt(1)}, new hive assault {sample.lancerAssaultCountBase}, base assault {new DFGBaseComponent().AssaultUnitCount()}, growth {grown} -> {grow.lancerAssaultCountBase}, spread chance {sample.SpreadChance()}, landings per step {sample.landedRelays}, relay demand {sample.RelayDemand()}, relay cap {sample.PlanetRelayCap()}, hive supply {string.Join("/", sample.forms.Select(f => f.supply))}, ground supply {ground.enemySystem.bases.buffer[1].forms[0].supply}, free units {new EnemyFormation().FreeUnitsPerStep()}, damage to enemy {SkillSystem.DamageDealt(100, ETargetType.Enemy, ETargetType.Player)}, damage by enemy {SkillSystem.DamageDealt(100, ETargetType.Player, ETargetType.Enemy)}");
+        Line($"Patched: max threat at level 1 {EvolveData.MaxThreatAt(1)}, new hive assault {sample.lancerAssaultCountBase}, base assault {new DFGBaseComponent().AssaultUnitCount()}, growth 10 -> {grow.lancerAssaultCountBase}, spread chance {sample.SpreadChance()}, landings per step {sample.landedRelays}, relay demand {sample.RelayDemand()}, relay cap {sample.PlanetRelayCap()}, hive supply {string.Join("/", sample.forms.Select(f => f.supply))}, ground supply {ground.enemySystem.bases.buffer[1].forms[0].supply}, free units {new EnemyFormation().FreeUnitsPerStep()}, damage to enemy {SkillSystem.DamageDealt(100, ETargetType.Enemy, ETargetType.Player)}, damage by enemy {SkillSystem.DamageDealt(100, ETargetType.Player, ETargetType.Enemy)}");
         string config = Path.Combine(Paths.ConfigPath, "bug.dsp.darkfogtuner.cfg");
         text.Append("Config:\n").Append(File.Exists(config) ? File.ReadAllText(config) : "(none)\n");
         return text.ToString();
